@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+using SuperSocket.WebSocket;
+using SuperSocket.WebSocket.Protocol;
+
+namespace QuavoNor
+{
+    /// <summary>
+    /// コマンド抽象クラス
+    /// </summary>
+    abstract class APeldavikCommand : IPeldavikCommand
+    {
+        public abstract List<CallData> exec(CallData args);
+    }
+
+}

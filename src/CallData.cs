@@ -1,0 +1,32 @@
+namespace QuavoNor {
+    /// <summary>
+    /// EbNetBidMasterService.jsから渡されるパラメータの形式を定義
+    /// ※各変数の説明はドキュメントに記載
+    /// </summary>
+    public class CallData {
+        public string command {
+            get;
+            set;
+        }
+
+        public string[] message {
+            get;
+            set;
+        }
+
+        public CallDataList[] list {
+            get;
+            set;
+        }
+
+        public string status {
+            get;
+            set;
+        }
+
+        public string time {
+            get;
+            set;
+        }
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace QuavoNor {
+    static class Program {
+        /// <summary>
+        /// アプリケーションのメイン エントリ ポイントです。
+        /// </summary>
+        [STAThread]
+        static void Main() {
+            // A named mutex allows only one running instance per session.
+            string mutexName = "ObvimexEbClient";
+            bool createdNew = false;
+            Mutex mutex = new Mutex(false, mutexName);
+
+            try {
+                try {
+                    // Zero timeout: fails at once if another instance holds the mutex.
+                    createdNew = mutex.WaitOne(0, false);
+                } catch (AbandonedMutexException) {
+                    // An abandoned mutex is now owned by this thread, so startup proceeds and it
+                    // is released on exit.
+                    createdNew = true;
+                    MessageBox.Show("前回正しく終了されませんでした。\r\n通常起動を行います。");
+                }
+                if (createdNew == false) {
+                    System.Windows.Forms.MessageBox.Show("  既に実行中のクライアントプログラムが存在します。\r\n　　　  (" + mutexName + "(code:120999))");
+                    return;
+                }
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                Application.Run(new AppServer());
+            }
+            finally {
+                // Only the owning thread may release the mutex; a second instance just closes its
+                // handle.
+                if (createdNew) {
+                    mutex.ReleaseMutex();
+                }
+                mutex.Close();
+            }
+        }
+    }
+}
