@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using SuperSocket.WebSocket;
-using SuperSocket.WebSocket.Protocol;
 
 namespace QuavoNor
 {

@@ -6,11 +6,10 @@ using System.Windows.Forms;
 
 using Newtonsoft.Json;
 
-using SuperSocket.WebSocket.Protocol;
 using SuperSocket.WebSocket;
 using SuperSocket.SocketBase.Config;
 using SuperSocket.SocketBase;
-using SuperSocket.SocketBase.Logging;
+using CloseReason = SuperSocket.SocketBase.CloseReason;
 using System.Security;
 using System.Security.Cryptography;
 using System.Net.Sockets;
@@ -27,6 +26,8 @@ namespace QuavoNor
         public static bool t_mode = Properties.Settings.Default.t_mode;
         public static bool dummyCert = Properties.Settings.Default.useDummyCert;
         public static int s_port = Properties.Settings.Default.s_port;
+        // サーバ証明書(cert)のパスワード
+        public const string CERT_PASSWORD = "CERT_PASSWORD_PLACEHOLDER";
         public static ClientData clientData { get; set; } = new ClientData();
         public static Form pinDialogForm { get; set; } = null;
         public static SettingForm settingForm { get; set; } = null;
@@ -96,7 +97,7 @@ namespace QuavoNor
                         Certificate = new CertificateConfig()
                         {
                             FilePath = Properties.Settings.Default.cert,
-                            Password = "CERT_PASSWORD_PLACEHOLDER",
+                            Password = CERT_PASSWORD,
                         }
                     };
         }

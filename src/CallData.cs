@@ -4,6 +4,9 @@ namespace QuavoNor {
     /// ※各変数の説明はドキュメントに記載
     /// </summary>
     public class CallData {
+        public const string STATUS_TRUE = "true";
+        public const string STATUS_FALSE = "false";
+
         public string command {
             get;
             set;

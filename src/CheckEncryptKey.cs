@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -90,7 +91,10 @@ namespace QuavoNor
 				bool compResult = false;
 				string compValue = string.Empty;
 				try{
-					byte[] compdata = rsa.Decrypt(decKeyByte, false);
+					// 公開鍵で復号: RSA の公開鍵演算の後、PKCS#1 v1.5 のパディングを外す
+					Func<byte[], BigInteger> unsigned = b => new BigInteger(b.Reverse().Concat(new byte[] { 0 }).ToArray());
+					byte[] em = BigInteger.ModPow(unsigned(decKeyByte), unsigned(asn.parameters.Exponent), unsigned(asn.parameters.Modulus)).ToByteArray().Reverse().ToArray();
+					byte[] compdata = em.Skip(Array.IndexOf(em, (byte)0, 1) + 1).ToArray();
 					AppServer.DebugLog("decComkey:[" + compdata + "]");
 					AppServer.DebugLog("---Comkey:[" + commonKey + "]");
 					compResult = AsnUtil.CompBytes(compdata, commonKey);

@@ -23,6 +23,14 @@ namespace QuavoNor
         CKU_CONTEXT_SPECIFIC = 2,
     }
 
+    public enum CKS : uint
+    {
+        /// <summary>
+        /// A read-only session after a normal user's login.
+        /// </summary>
+        CKS_RO_USER_FUNCTIONS = 1,
+    }
+
     public enum CKM : uint
     {
         /// <summary>

@@ -372,11 +372,9 @@ namespace QuavoNor
 
                 // ICカードにログイン
                 byte[] objPin = Encoding.UTF8.GetBytes(pin);
-                // The PIN is passed as UTF-8 bytes but the length argument is the character count,
-                // so the two agree only while every PIN character is single-byte (e.g. "1234"
-                // gives 4 bytes and length 4). User type 1 is the normal user, matching the
-                // CKS_RO_USER_FUNCTIONS check in IsValidSession.
-                ret = this.pkcs11.C_Login(this.session.session, 1, objPin, Convert.ToUInt32(pin.Length), this.ckFunctionList.C_Login);
+                // The PIN is passed as UTF-8 bytes with their byte count. User type 1 is the normal
+                // user, matching the CKS_RO_USER_FUNCTIONS check in IsValidSession.
+                ret = this.pkcs11.C_Login(this.session.session, 1, objPin, Convert.ToUInt32(objPin.Length), this.ckFunctionList.C_Login);
                 AppServer.InfoLog("[C_Login]" + PKCS11.ToResultString(ret));
 
                 switch (ret)

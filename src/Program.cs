@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -24,7 +26,17 @@ namespace QuavoNor {
                     createdNew = true;
                     MessageBox.Show("前回正しく終了されませんでした。\r\n通常起動を行います。");
                 }
-                if (createdNew == false) {
+                // Mono keeps a named mutex within one process, so a running instance is also known
+                // by the server port being taken.
+                bool portInUse = false;
+                TcpListener probe = new TcpListener(IPAddress.Loopback, AppServer.s_port);
+                try {
+                    probe.Start();
+                    probe.Stop();
+                } catch (SocketException) {
+                    portInUse = true;
+                }
+                if (createdNew == false || portInUse) {
                     System.Windows.Forms.MessageBox.Show("  既に実行中のクライアントプログラムが存在します。\r\n　　　  (" + mutexName + "(code:120999))");
                     return;
                 }

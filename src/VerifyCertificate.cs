@@ -115,9 +115,8 @@ namespace QuavoNor {
                 } else if (X509CertificateNodes.Item(0) == null) {
                     throw new Exception("X.509 v.3 証明書要素が見つかりません。(Element:<X509Certificate>)");
                 }
-                // These are the UTF-8 bytes of the Base64 text, not DER; the X509Certificate2
-                // constructor is relied on to accept that form.
-                byte[] X509CertificateData = UTF8Encoding.UTF8.GetBytes(X509CertificateNodes.Item(0).InnerText);
+                // The Base64 text is decoded into the DER bytes that X509Certificate2 reads.
+                byte[] X509CertificateData = Convert.FromBase64String(X509CertificateNodes.Item(0).InnerText);
 
                 // X.509 v.3にはIssuerDNとSubjectDNの取得方法の規定がないため、<X509Data>に変換する。
                 // <X509SubjectName>X.509 v.3の主体者識別名（D.E.R.エンコード済み）</X509SubjectName>
