@@ -188,6 +188,10 @@ namespace QuavoNor
                         zipImage[cdfhIndex[idx] + 8] = 0x08;
                         zipImage[cdfhIndex[idx] + 9] = 0x00;
 
+                        // 先行するLFHそれぞれの後にデータ記述子を挿入した分、LFHの位置をずらす
+                        int lfhOffset = BitConverter.ToInt32(zipImage, cdfhIndex[idx] + 42) + 16 * idx;
+                        Array.Copy(BitConverter.GetBytes(lfhOffset), 0, zipImage, cdfhIndex[idx] + 42, 4);
+
                         // CDFHを出力する
                         if (idx != cdfhCount - 1)
                         {
