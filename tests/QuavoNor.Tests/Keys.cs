@@ -5,6 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -36,10 +37,14 @@ namespace QuavoNor.Tests
             }
             using (Process process = Process.Start(start))
             {
-                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                Assert.True(process.ExitCode == 0, program + " " + arguments + ": " + output);
-                return output;
+                Task<string> output = process.StandardOutput.ReadToEndAsync(), errors = process.StandardError.ReadToEndAsync();
+                bool exited = process.WaitForExit(120000);
+                if (!exited)
+                {
+                    process.Kill();
+                }
+                Assert.True(exited && process.ExitCode == 0, program + " " + arguments + ": " + output.Result + errors.Result);
+                return output.Result;
             }
         }
 

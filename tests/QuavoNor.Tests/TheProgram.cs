@@ -67,13 +67,26 @@ namespace QuavoNor.Tests
             }
         }
 
+        /// <summary>Waits for the condition; one that throws while a window changes counts as false.</summary>
         public static void Until(Func<bool> condition, int seconds = 30)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!condition())
+            while (!Try(condition))
             {
                 Assert.True(DateTime.Now < end, "timed out");
                 Thread.Sleep(50);
+            }
+        }
+
+        private static bool Try(Func<bool> condition)
+        {
+            try
+            {
+                return condition();
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
             }
         }
 
@@ -84,18 +97,7 @@ namespace QuavoNor.Tests
         public static Form WaitForForm(Func<Form, bool> match)
         {
             Form found = null;
-            Until(() =>
-            {
-                try
-                {
-                    found = Application.OpenForms.Cast<Form>().FirstOrDefault(f => match(f) && f.IsHandleCreated && f.Visible);
-                }
-                catch (InvalidOperationException)
-                {
-                    // the collection changed while it was read
-                }
-                return found != null;
-            });
+            Until(() => (found = Application.OpenForms.Cast<Form>().FirstOrDefault(f => match(f) && f.IsHandleCreated && f.Visible)) != null);
             return found;
         }
 
@@ -135,10 +137,10 @@ namespace QuavoNor.Tests
         private readonly WebSocket socket;
         private readonly BlockingCollection<CallData> replies = new BlockingCollection<CallData>();
 
-        public Page()
+        public Page(int port = 55443)
         {
             TheProgram.Start();
-            socket = new WebSocket("wss://127.0.0.1:55443/");
+            socket = new WebSocket("wss://127.0.0.1:" + port + "/");
             socket.Log.Output = (data, file) => { };
             socket.SslConfiguration.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
             socket.OnMessage += (sender, e) => replies.Add(JsonConvert.DeserializeObject<CallData>(e.Data));
