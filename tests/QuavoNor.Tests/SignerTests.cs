@@ -253,6 +253,17 @@ namespace QuavoNor.Tests
         }
 
         [Fact]
+        public void InitICCard_WithoutTheCard_MakesESignAvailable()
+        {
+            using (Page page = new Page())
+            {
+                Assert.Equal("false", page.Call("isESignAvailable", "").status);
+                Assert.Equal("false", page.Call("initICCard", "").status);
+                Assert.Equal("true", page.Call("isESignAvailable", "").status);
+            }
+        }
+
+        [Fact]
         public void IsInCertificateValidity_FollowsTheShiftedTime()
         {
             using (Page page = new Page())
