@@ -21,6 +21,11 @@ namespace QuavoNor.Tests
 
         public static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "quavonor-tests-" + Guid.NewGuid().ToString("N"))).FullName;
 
+        static Keys()
+        {
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => Directory.Delete(Dir, true);
+        }
+
         /// <summary>An RSA 2048 signing certificate, valid for one day from now.</summary>
         public static readonly string Signer = P12("signer", "critical,digitalSignature,nonRepudiation", 1);
 
