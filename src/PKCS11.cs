@@ -110,16 +110,7 @@ namespace QuavoNor
 
         public CKR C_GetInfo(ref CK_INFO info, IntPtr function = default(IntPtr))
         {
-            using (Buffers m = new Buffers())
-            {
-                IntPtr buffer = m.Allocate(InfoBufferSize);
-                CKR ret = Call(function, "C_GetInfo", buffer);
-                if (ret == CKR.CKR_OK)
-                {
-                    info = new CK_INFO(new StructReader(buffer));
-                }
-                return ret;
-            }
+            return GetInfo(function, "C_GetInfo", reader => new CK_INFO(reader), ref info);
         }
 
         public CKR C_GetSlotList(bool tokenPresent, uint[] slotList, ref uint count, IntPtr function = default(IntPtr))
@@ -137,30 +128,12 @@ namespace QuavoNor
 
         public CKR C_GetSlotInfo(uint slotID, ref CK_SLOT_INFO info, IntPtr function = default(IntPtr))
         {
-            using (Buffers m = new Buffers())
-            {
-                IntPtr buffer = m.Allocate(InfoBufferSize);
-                CKR ret = Call(function, "C_GetSlotInfo", Arg(slotID), buffer);
-                if (ret == CKR.CKR_OK)
-                {
-                    info = new CK_SLOT_INFO(new StructReader(buffer));
-                }
-                return ret;
-            }
+            return GetInfo(function, "C_GetSlotInfo", reader => new CK_SLOT_INFO(reader), ref info, Arg(slotID));
         }
 
         public CKR C_GetTokenInfo(uint slotID, ref CK_TOKEN_INFO info, IntPtr function = default(IntPtr))
         {
-            using (Buffers m = new Buffers())
-            {
-                IntPtr buffer = m.Allocate(InfoBufferSize);
-                CKR ret = Call(function, "C_GetTokenInfo", Arg(slotID), buffer);
-                if (ret == CKR.CKR_OK)
-                {
-                    info = new CK_TOKEN_INFO(new StructReader(buffer));
-                }
-                return ret;
-            }
+            return GetInfo(function, "C_GetTokenInfo", reader => new CK_TOKEN_INFO(reader), ref info, Arg(slotID));
         }
 
         public CKR C_OpenSession(uint slotID, uint flags, IntPtr application, IntPtr notify, ref uint session, IntPtr function = default(IntPtr))
@@ -300,6 +273,24 @@ namespace QuavoNor
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate uint Function5(IntPtr a, IntPtr b, IntPtr c, IntPtr d, IntPtr e);
+
+        /// <summary>
+        /// Calls a C_Get...Info function with its arguments and an output buffer, and reads the
+        /// structure from that buffer when the call succeeds.
+        /// </summary>
+        private CKR GetInfo<T>(IntPtr function, string name, Func<StructReader, T> read, ref T info, params IntPtr[] args)
+        {
+            using (Buffers m = new Buffers())
+            {
+                IntPtr buffer = m.Allocate(InfoBufferSize);
+                CKR ret = Call(function, name, args.Concat(new[] { buffer }).ToArray());
+                if (ret == CKR.CKR_OK)
+                {
+                    info = read(new StructReader(buffer));
+                }
+                return ret;
+            }
+        }
 
         /// <summary>
         /// Every Cryptoki argument (CK_ULONG, CK_BBOOL or pointer) takes one pointer-sized slot,
