@@ -153,12 +153,19 @@ namespace QuavoNor
         {
             RootConfig root = new RootConfig();
             server = new WebSocketServer();
-            server.Setup(root, serverConfig);
+            // 設定・起動の失敗は例外にして、起動時エラーの処理に渡す
+            if (!server.Setup(root, serverConfig))
+            {
+                throw new Exception("WebSocketサーバの設定に失敗しました。");
+            }
 
             server.NewSessionConnected += HandleServerNewSessionConnected;
             server.NewMessageReceived += HandleServerNewMessageReceived;
             server.SessionClosed += HandleServerSessionClosed;
-            server.Start();
+            if (!server.Start())
+            {
+                throw new Exception("WebSocketサーバの起動に失敗しました。");
+            }
         }
 
         // 新規セッション開始イベント

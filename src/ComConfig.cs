@@ -77,7 +77,8 @@ namespace QuavoNor {
         public APeldavikCommand getComInstance(string comName) {
             APeldavikCommand result = null;
             string className = this.getClassName(comName);
-            if (className != null) {
+            // The empty last entry matches an empty command name; that is an unknown command too.
+            if (!string.IsNullOrEmpty(className)) {
                 // Type.GetType returns null for a listed name that has no class, and
                 // CreateInstance then throws ArgumentNullException.
                 result = (APeldavikCommand)Activator.CreateInstance(Type.GetType("QuavoNor." + className));

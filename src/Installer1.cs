@@ -43,8 +43,8 @@ namespace QuavoNor
 		public override void Commit(IDictionary savedState)
 		{
 			// The settings are written only after the base commit has finished. Any failure while
-			// writing the settings or installing the root certificate shows the message and rolls
-			// back.
+			// writing the settings or installing the root certificate shows the message, rolls
+			// back and fails the commit, so the setup program reports the install as failed.
 			base.Commit(savedState);
 
 			try
@@ -58,6 +58,7 @@ namespace QuavoNor
 				MessageBox.Show(e.Message);
 
 				base.Rollback(savedState);
+				throw;
 			}
 		}
 

@@ -87,10 +87,11 @@ namespace QuavoNor {
 
             if (checkBox1.Checked) {
                 Properties.Settings.Default.level = 3;
-                if(rbMode_admin.Checked) {
-                    // int.Parse throws on text typed into the combo box that is not a number, and
-                    // the value is not limited to 1–9.
-                    Properties.Settings.Default.level = int.Parse(comboBox_level.Text);
+                // Text typed into the combo box that is not a number keeps level 3; the value is not
+                // limited to 1–9.
+                int typedLevel;
+                if(rbMode_admin.Checked && int.TryParse(comboBox_level.Text, out typedLevel)) {
+                    Properties.Settings.Default.level = typedLevel;
                 }
                 AppServer.ChangeSetting();
             } else {

@@ -1,8 +1,11 @@
 using System;
+using System.Collections;
+using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -73,6 +76,21 @@ namespace QuavoNor.Tests
                     program.Kill();
                 }
             }
+        }
+
+        [Fact]
+        public void Commit_ThatCannotWriteTheSettings_ShowsWhyAndFails()
+        {
+            Installer1 installer = new Installer1 { Context = new InstallContext() };
+            installer.Context.Parameters["assemblypath"] = Path.Combine(Keys.Dir, "not-installed", "QuavoNor.exe");
+            Hashtable state = new Hashtable();
+            installer.Install(state);
+            Exception failure = null;
+            Thread commit = new Thread(() => failure = Record.Exception(() => installer.Commit(state)));
+            commit.Start();
+            Assert.Contains("QuavoNor.exe.config", TheProgram.CloseMessageBox());
+            Assert.True(commit.Join(10000));
+            Assert.NotNull(failure);
         }
 
         [Fact]
