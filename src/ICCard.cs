@@ -379,10 +379,11 @@ namespace QuavoNor
 
                 switch (ret)
                 {
-                    // カードリーダにICカードを挿していないか、抜かれている場合、ログイン3回ループを継続
+                    // カードリーダにICカードを挿していないか、抜かれている場合、セッションを開き直してログイン3回ループを継続
                     case CKR.CKR_DEVICE_REMOVED:
                     case CKR.CKR_SESSION_HANDLE_INVALID:
                         AppServer.InfoLog("カードリーダにICカードが挿入されていない、または抜かれています。");
+                        CloseSession();
                         continue;
                     // ログイン完了時は処理を終了
                     case CKR.CKR_OK:
@@ -398,9 +399,10 @@ namespace QuavoNor
                             return;
                         }
                         break;
-                    // ログイン処理中にセッションが閉じられた場合、ログイン3回ループを継続
+                    // ログイン処理中にセッションが閉じられた場合、セッションを開き直してログイン3回ループを継続
                     case CKR.CKR_SESSION_CLOSED:
                         AppServer.InfoLog("ログイン処理中にセッションが閉じられました。");
+                        CloseSession();
                         continue;
 
                 }
@@ -594,6 +596,12 @@ namespace QuavoNor
                         break;
                     }
 
+                    // 前の証明書で確保した領域を解放
+                    for (int j = 0; j < attrTargetQuery.Length; j++)
+                    {
+                        UnmanagedMemory.Free(ref attrTargetQuery[j].value);
+                    }
+
                     // 証明書の問い合わせ条件を設定（長さ取得用）
                     // 属性
                     attrTargetQuery[0] = PKCS11.CreateAttribute(CKA.CKA_LABEL, null);
@@ -680,6 +688,11 @@ namespace QuavoNor
                     AppServer.DebugLog("Modulus:" + Convert.ToBase64String(rsaParam.Modulus));
                     AppServer.DebugLog("Exponent:" + Convert.ToBase64String(rsaParam.Exponent));
 
+                    // 前の証明書で確保した領域を解放
+                    for (int j = 0; j < attrPrivateKeySearch.Length; j++)
+                    {
+                        UnmanagedMemory.Free(ref attrPrivateKeySearch[j].value);
+                    }
                     attrPrivateKeySearch[0] = PKCS11.CreateAttribute(CKA.CKA_CLASS, BitConverter.GetBytes(Convert.ToUInt32(CKO.CKO_PRIVATE_KEY)));
                     attrPrivateKeySearch[1] = PKCS11.CreateAttribute(CKA.CKA_PUBLIC_EXPONENT, rsaParam.Exponent);
                     attrPrivateKeySearch[2] = PKCS11.CreateAttribute(CKA.CKA_MODULUS, rsaParam.Modulus);
@@ -834,10 +847,6 @@ namespace QuavoNor
                     }
                     throw new Exception("[C_FindObjects]失敗" + PKCS11.ToResultString(result) + errMsg);
                 }
-                if (objCount == 0)
-                {
-                    throw new Exception("[C_FindObjects]秘密鍵を取得出来ませんでした。");
-                }
 
                 result = this.pkcs11.C_FindObjectsFinal(this.session.session, this.ckFunctionList.C_FindObjectsFinal);
                 AppServer.InfoLog("[C_FindObjectsFinal]" + PKCS11.ToResultString(result));
@@ -849,6 +858,11 @@ namespace QuavoNor
                         errMsg = "カードリーダにICカードが挿入されていない、または抜かれています。";
                     }
                     throw new Exception("[C_FindObjectsFinal]失敗" + PKCS11.ToResultString(result) + errMsg);
+                }
+                // 検索を終えてから、秘密鍵が見つかったかを判定
+                if (objCount == 0)
+                {
+                    throw new Exception("[C_FindObjects]秘密鍵を取得出来ませんでした。");
                 }
 
                 // 署名に使用するアルゴリズムを宣言

@@ -126,8 +126,10 @@ namespace QuavoNor {
                     MessageBox.Show("非公開鍵が含まれていません。", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     return;
                 }
-                // ECDSA keys are rejected; only keys with another algorithm may be stored.
-                if (cert.PrivateKey.KeyExchangeAlgorithm.IndexOf("ECDSA", StringComparison.OrdinalIgnoreCase) >= 0) {
+                // ECDSA keys are rejected; only keys with another algorithm may be stored. The key's
+                // algorithm (id-ecPublicKey for ECDSA) is read from the certificate, since PrivateKey
+                // throws for an EC key.
+                if (cert.GetKeyAlgorithm() == "1.2.840.10045.2.1") {
                     // 鍵交換アルゴリズムがECDSAの場合
                     MessageBox.Show("ECDSAは使用できません。", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     return;

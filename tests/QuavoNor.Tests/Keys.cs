@@ -33,6 +33,8 @@ namespace QuavoNor.Tests
 
         public static readonly string NoSign = P12("nosign", "critical,keyEncipherment", 365);
 
+        public static readonly string Ecdsa = P12("ecdsa", "critical,digitalSignature", 365, "ec -pkeyopt ec_paramgen_curve:prime256v1");
+
         public static string Run(string program, string arguments, Dictionary<string, string> environment = null)
         {
             ProcessStartInfo start = new ProcessStartInfo(program, arguments) { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -54,9 +56,9 @@ namespace QuavoNor.Tests
         }
 
         /// <summary>Key, certificate and a PKCS#12 file with legacy algorithms, which Mono reads.</summary>
-        public static string P12(string name, string keyUsage, int days)
+        public static string P12(string name, string keyUsage, int days, string newKey = "rsa:2048")
         {
-            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {name}.key -out {name}.crt -days {days} -subj /C=JP/O=QuavoNor/CN={name} -addext keyUsage={keyUsage}");
+            Run("openssl", $"req -x509 -newkey {newKey} -nodes -keyout {name}.key -out {name}.crt -days {days} -subj /C=JP/O=QuavoNor/CN={name} -addext keyUsage={keyUsage}");
             Run("openssl", $"pkcs12 -export -legacy -in {name}.crt -inkey {name}.key -out {name}.p12 -passout pass:{Pin}");
             return Path.Combine(Dir, name + ".p12");
         }

@@ -36,6 +36,7 @@ namespace QuavoNor.Tests
                     new[] { Keys.Signer + ".none", Keys.Pin, "ファイルが存在しません。" },
                     new[] { Keys.Signer, "wrong", "証明書の読込みに失敗しました。" },
                     new[] { Keys.NoSign, Keys.Pin, "署名用の公開鍵ではありません。" },
+                    new[] { Keys.Ecdsa, Keys.Pin, "ECDSAは使用できません。" },
                 })
                 {
                     TheProgram.SetText(dialog, "FileNameTextBox", attempt[0]);
