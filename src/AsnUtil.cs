@@ -46,6 +46,7 @@ namespace QuavoNor
 			bool ret = false;
 			this.length = _der.Length;
 			this.der = _der;
+			this.algorithm = null;
 			try {
 				this.parameters = CreateParameter(_der);
 				if(this.algorithm != null){
@@ -128,7 +129,7 @@ namespace QuavoNor
 			byte padbit = 0x80;
 			double baseVal = Math.Pow(2, 8) - 1;
 			if (sourceLength >= padbit) {
-				for(var i = 1; baseVal * i < sourceLength ; i++){
+				for(var i = 1; Math.Pow(baseVal + 1, i) <= sourceLength ; i++){
 					extent = i;
 				}
 				extent++;
@@ -192,7 +193,10 @@ namespace QuavoNor
 			string keyString = pkey.EncodedKeyValue.Oid.FriendlyName;
 			byte[] pubkey = pkey.EncodedKeyValue.RawData;
 			byte[] bitStrBytes = null;
-			bitStrBytes = WriteValue(TAG_BITSTRING, pubkey);
+			// BIT STRINGの先頭は未使用ビット数(0)
+			byte[] bitStr = new byte[pubkey.Length + 1];
+			pubkey.CopyTo(bitStr, 1);
+			bitStrBytes = WriteValue(TAG_BITSTRING, bitStr);
 			byte[] result = new byte[OID_RSA.Length + bitStrBytes.Length];
 			OID_RSA.CopyTo(result, 0);
 			bitStrBytes.CopyTo(result, OID_RSA.Length);

@@ -73,14 +73,12 @@ namespace QuavoNor
                 // 処理結果格納用
                 byte[] result;
 
-                // LFH(ローカルファイルヘッダ)を最大20件格納する配列
-                int maxlfhCount = 20;
-                int[] lfhIndex = new int[maxlfhCount];
+                // LFH(ローカルファイルヘッダ)の位置を格納するリスト
+                List<int> lfhIndex = new List<int>();
                 int lfhCount = 0;
 
-                // CDFH(中央ディレクトリ)を最大20件格納する配列
-                int maxCdfhCount = 20;
-                int[] cdfhIndex = new int[maxCdfhCount];
+                // CDFH(中央ディレクトリ)の位置を格納するリスト
+                List<int> cdfhIndex = new List<int>();
                 int cdfhCount = 0;
                 int eocdIndex = 0;
 
@@ -95,8 +93,10 @@ namespace QuavoNor
                          && zipImage[idx + 3] == 0x04)
                         {
                             // LFHのインデックス位置を記録する
-                            lfhIndex[lfhCount] = idx;
+                            lfhIndex.Add(idx);
                             lfhCount++;
+                            // ファイルデータ中の同じバイト列を拾わないよう、LFHとデータを読み飛ばす
+                            idx += 30 + BitConverter.ToUInt16(zipImage, idx + 26) + BitConverter.ToUInt16(zipImage, idx + 28) + BitConverter.ToInt32(zipImage, idx + 18) - 1;
                         }
                         else if (zipImage[idx] == 0x50
                          && zipImage[idx + 1] == 0x4B
@@ -104,7 +104,7 @@ namespace QuavoNor
                          && zipImage[idx + 3] == 0x02)
                         {
                             // CDFHのインデックス位置を記録する
-                            cdfhIndex[cdfhCount] = idx;
+                            cdfhIndex.Add(idx);
                             cdfhCount++;
                         }
                         else if (zipImage[idx] == 0x50

@@ -153,6 +153,11 @@ namespace QuavoNor {
                 string valueString = value.ToString();
                 posDot = valueString.IndexOf('.');
                 string tString = posDot < 0 ? valueString : valueString.Substring(0, posDot);
+                // 符号は桁に数えず、先頭に付ける
+                if (tString.StartsWith("-")) {
+                    buf.Append('-');
+                    tString = tString.Substring(1);
+                }
                 int xLen = tString.Length;
                 int shiftUnitLen = KanjiShiftUnitArray.Count();
 
@@ -344,7 +349,8 @@ namespace QuavoNor {
                 // the right: 1234567 with width 3 gives 1,234,567.
                 for (int i = 0, loop = valIntPart.Length, div = posSeparate > 0 ? valIntPart.Length % posSeparate : valIntPart.Length; i < loop; i++, div--) {
                     if (div == 0) {
-                        if (i > 0) {
+                        // The padding zeros written above also need the separator after them.
+                        if (i > 0 || valIntPart.Length < numberOfZero) {
                             buf.Append(',');
                         }
                         div = posSeparate;

@@ -81,7 +81,9 @@ namespace QuavoNor
 					string strMsg = "PEMが設定されていません。";
 					string code = code_Head + code_tail;
 					AppServer.ErrorLog(strMsg, "");
-					returnResult[0].message[0] = string.Empty;
+					if (args.message.Length >= 1) {
+						returnResult[0].message[0] = string.Empty;
+					}
 					returnResult.Insert(0, AppServer.createErrorResponse(command, message, code, strMsg));
 					return returnResult;
 				}
@@ -111,8 +113,11 @@ namespace QuavoNor
 
 				returnResult[0].message[0] = b64;
 				returnResult[0].status = "true";
-				returnResult[0].list.ElementAt(0).key = "rsa_encrypt";
-				returnResult[0].list.ElementAt(0).val = b64;
+				// 公開鍵をmessageで受け取った場合、listは空のことがある
+				if (returnResult[0].list.Length >= 1) {
+					returnResult[0].list.ElementAt(0).key = "rsa_encrypt";
+					returnResult[0].list.ElementAt(0).val = b64;
+				}
 
 				if(AppServer.t_mode && dummyCert != null){
 					byte[] bEnc = Convert.FromBase64String( b64 );

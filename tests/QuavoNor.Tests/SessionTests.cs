@@ -85,8 +85,10 @@ namespace QuavoNor.Tests
                     Page.Item("e", "123456789", "uU"),
                     Page.Item("f", "0", "#,###"),
                     Page.Item("g", "12", "U#"),
-                    Page.Item("h", "x", "0"));
-                Assert.Equal(new[] { "1,234,567", "1,234.50", "12", "1億1", "1億2345万6789円", "", "", "0" }, reply.list.Select(i => i.val));
+                    Page.Item("h", "x", "0"),
+                    Page.Item("i", "-1234", "u"),
+                    Page.Item("j", "123", "0,000"));
+                Assert.Equal(new[] { "1,234,567", "1,234.50", "12", "1億1", "1億2345万6789円", "", "", "0", "-1234", "0,123" }, reply.list.Select(i => i.val));
             }
         }
     }

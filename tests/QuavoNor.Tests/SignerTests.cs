@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
@@ -125,25 +126,40 @@ namespace QuavoNor.Tests
             {
                 Keys.LogIn(page);
                 page.Call("clear", "");
-                string first = Path.Combine(Keys.Dir, "見積書.txt"), second = Path.Combine(Keys.Dir, "b.bin");
+                string first = Path.Combine(Keys.Dir, "見積書.txt"), second = Path.Combine(Keys.Dir, "b.docx");
                 File.WriteAllText(first, "見積");
-                File.WriteAllBytes(second, Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray());
+                // A .docx is a ZIP itself: stored as it is, its own header signature stays in the data.
+                byte[] docx = new byte[5000];
+                new Random(1).NextBytes(docx);
+                new byte[] { 0x50, 0x4B, 0x03, 0x04 }.CopyTo(docx, 1000);
+                File.WriteAllBytes(second, docx);
                 page.Call("addFile", first, second);
 
                 string encrypted = page.Call("getPresentEncryptedXML", Keys.B64(Document)).message[0];
                 string signed = Keys.AesDecrypt(encrypted, Keys.CommonKey(page));
                 Assert.Equal(new[] { "true", "true" }, Keys.Verify(page, Keys.B64(signed)).Take(2));
 
-                string data = Load(signed).SelectSingleNode("/SignedDocument/Object/DOCUMENT/ATTACHFILE/DATA").InnerText;
-                using (ZipArchive zip = new ZipArchive(new MemoryStream(Convert.FromBase64String(data)), ZipArchiveMode.Read, false, Encoding.UTF8))
+                using (ZipArchive zip = Attachments(signed))
                 {
-                    Assert.Equal(new[] { "見積書.txt", "b.bin" }, zip.Entries.Select(e => e.FullName));
+                    Assert.Equal(new[] { "見積書.txt", "b.docx" }, zip.Entries.Select(e => e.FullName));
                     Assert.Equal("見積", new StreamReader(zip.Entries[0].Open()).ReadToEnd());
-                    Assert.Equal(5000, new BinaryReader(zip.Entries[1].Open()).ReadBytes(10000).Length);
+                    Assert.Equal(docx, new BinaryReader(zip.Entries[1].Open()).ReadBytes(10000));
+                }
+
+                // More than twenty attachments.
+                page.Call("clear", "");
+                page.Call("addFile", Enumerable.Repeat(first, 21).ToArray());
+                using (ZipArchive zip = Attachments(Keys.AesDecrypt(page.Call("getPresentEncryptedXML", Keys.B64(Document)).message[0], Keys.CommonKey(page))))
+                {
+                    Assert.Equal(21, zip.Entries.Count);
                 }
                 page.Call("clear", "");
             }
         }
+
+        /// <summary>The ZIP of the attachments in a signed document.</summary>
+        private static ZipArchive Attachments(string signed) =>
+            new ZipArchive(new MemoryStream(Convert.FromBase64String(Load(signed).SelectSingleNode("/SignedDocument/Object/DOCUMENT/ATTACHFILE/DATA").InnerText)), ZipArchiveMode.Read, false, Encoding.UTF8);
 
         [Fact]
         public void Bid_AddsGoods_SignsTheBidAndGivesItsHash()
@@ -202,6 +218,22 @@ namespace QuavoNor.Tests
                 Assert.Equal("true", check(signerKey, Keys.PrivateEncrypt("signer", commonKey)).status);
                 Assert.Equal("false", check(Keys.PublicKey("other"), Keys.PrivateEncrypt("signer", commonKey)).status);
                 Assert.Equal("false", check(signerKey, Keys.PrivateEncrypt("signer", new byte[32])).status);
+
+                // The key in the message, with no list.
+                CallData inMessage = page.Call("getEncryptedKey", signerKey);
+                Assert.Equal(commonKey, ((RSACryptoServiceProvider)Keys.Certificate(Keys.Signer).PrivateKey).Decrypt(Convert.FromBase64String(inMessage.message[0]), false));
+            }
+        }
+
+        [Fact]
+        public void PublicKeyInfo_IsTheDerOfTheKey_AlsoForA4096BitKey()
+        {
+            Keys.Run("openssl", "req -x509 -newkey rsa:4096 -nodes -keyout big.key -out big.crt -days 1 -subj /CN=big");
+            foreach (string name in new[] { "signer", "big" })
+            {
+                Keys.Run("openssl", $"x509 -in {name}.crt -outform DER -out {name}.der");
+                X509Certificate2 certificate = new X509Certificate2(Path.Combine(Keys.Dir, name + ".der"));
+                Assert.Equal(Keys.PublicKey(name), Convert.ToBase64String(new AsnUtil().CreateASN1PublicKeyInfo(certificate.PublicKey)));
             }
         }
 
