@@ -63,7 +63,6 @@ namespace QuavoNor
 
 			// algorithm OID rsaEncryption ... 6バイト幅
 			byte[] OID_RSA = new byte[]{0x06, 0x09, 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x01, 0x01, 0x05, 0x00};
-			var RSAOID = new Oid("RSA");
 			//x509データ配置
 			//root-seq
 			byte[] rootSeq = null;
@@ -113,7 +112,7 @@ namespace QuavoNor
 			}
 
 			if (reader.ReadByte() == 0x00) {
-				length--; // remove zero pudding for unsigned
+				length--; // remove zero padding for unsigned
 			} else {
 				reader.BaseStream.Seek(-1, SeekOrigin.Current);
 			}
@@ -146,10 +145,10 @@ namespace QuavoNor
 							writer.Write(Convert.ToByte(lengthVal));
 							continue;
 						}
-						double signzero = Math.Pow(baseVal + 1, i);
+						double placeValue = Math.Pow(baseVal + 1, i);
 						int remainder = 0;
-						byte vv = Convert.ToByte(Math.DivRem(lengthVal, (int)signzero, out remainder));
-						writer.Write(vv);
+						byte lengthByte = Convert.ToByte(Math.DivRem(lengthVal, (int)placeValue, out remainder));
+						writer.Write(lengthByte);
 						lengthVal = remainder;
 					}
 				}else{
@@ -190,13 +189,11 @@ namespace QuavoNor
 
 		public byte[] CreateASN1PublicKeyInfo(PublicKey pkey) {
 			byte[] OID_RSA = new byte[]{0x30, 0x0D, 0x06, 0x09, 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x01, 0x01, 0x05, 0x00};
-			string keyString = pkey.EncodedKeyValue.Oid.FriendlyName;
 			byte[] pubkey = pkey.EncodedKeyValue.RawData;
-			byte[] bitStrBytes = null;
 			// BIT STRINGの先頭は未使用ビット数(0)
 			byte[] bitStr = new byte[pubkey.Length + 1];
 			pubkey.CopyTo(bitStr, 1);
-			bitStrBytes = WriteValue(TAG_BITSTRING, bitStr);
+			byte[] bitStrBytes = WriteValue(TAG_BITSTRING, bitStr);
 			byte[] result = new byte[OID_RSA.Length + bitStrBytes.Length];
 			OID_RSA.CopyTo(result, 0);
 			bitStrBytes.CopyTo(result, OID_RSA.Length);

@@ -36,14 +36,13 @@ namespace QuavoNor {
                 var retCode = "001";
                 var message = "署名対象のXML文書が設定されていません。";
                 var errCode = programID + retCode;
-                var errMsg = message;
 
-                AppServer.DebugLog(errMsg);
+                AppServer.DebugLog(message);
 
                 args.message[0] = String.Empty;
                 ret[0].status = "false";
 
-                ret.Insert(0, AppServer.createErrorResponse(args.command, errmsg, errCode, errMsg));
+                ret.Insert(0, AppServer.createErrorResponse(args.command, errmsg, errCode, message));
                 return ret;
             }
 
@@ -108,13 +107,13 @@ namespace QuavoNor {
         /// <param name="timeBias">[I] サーバー・クライアント間の時差</param>
         private void SetBid(XmlDocument xmlDocument, int timeBias) {
             // 古いBIDタグの子(BIDGOODS &  HASHKEYDATA)を削除する。
-            var newBidDocument = xmlDocument.SelectSingleNode("/DOCUMENT/BID");
-            XmlNodeList childNodeList = newBidDocument.ChildNodes;
+            var bidNode = xmlDocument.SelectSingleNode("/DOCUMENT/BID");
+            XmlNodeList childNodeList = bidNode.ChildNodes;
 
             // BIDタグの中身を削除。
             foreach (XmlNode childNode in childNodeList.Cast<XmlNode>().ToList()) {
                 if (childNode.Name == "BIDGOODS") {
-                    newBidDocument.RemoveChild(childNode);
+                    bidNode.RemoveChild(childNode);
                 }
             }
 
@@ -129,10 +128,10 @@ namespace QuavoNor {
                 bidgoods.SetAttribute("name", AppServer.clientData.goodsNameList[i]);
                 bidgoods.SetAttribute("no", AppServer.clientData.goodsNoList[i]);
                 bidgoods.SetAttribute("price", AppServer.clientData.bidPriceList[i]);
-                newBidDocument.AppendChild(bidgoods);
+                bidNode.AppendChild(bidgoods);
             }
 
-            byte[] hmpSource;
+            byte[] hashKey;
 
 
             // 現在時間確認
@@ -143,16 +142,16 @@ namespace QuavoNor {
 
             // HashKeyを生成
             using (var memory = new MemoryStream(128)) {
-                using (var rdm = new RNGCryptoServiceProvider()) {
+                using (var rng = new RNGCryptoServiceProvider()) {
                     // 現在時間を：付き文字列で書き込み、
                     // 続けて64バイトの乱数を書き込む。
                     byte[] timedata = Encoding.ASCII.GetBytes(now.ToString("yyyyMMddHHmmssffff") + ":");
                     memory.Write(timedata, 0, timedata.Length);
                     byte[] random = new byte[64];
-                    rdm.GetBytes(random);
+                    rng.GetBytes(random);
                     memory.Write(random, 0, random.Length);
 
-                    hmpSource = memory.ToArray();
+                    hashKey = memory.ToArray();
                 }
             }
 
@@ -163,8 +162,8 @@ namespace QuavoNor {
             byte[] data = Encoding.UTF8.GetBytes(AppServer.clientData.bidHashOrigin);
 
             // ハッシュ処理。
-            HMACSHA512 sha512 = new HMACSHA512(hmpSource);
-            byte[] sendData = sha512.ComputeHash(data);
+            HMACSHA512 hmac = new HMACSHA512(hashKey);
+            byte[] sendData = hmac.ComputeHash(data);
 
             // 入札書提出用 ハッシュ値文字列
             // これを画面側に返して、あとのコマンドで送信する
@@ -177,17 +176,17 @@ namespace QuavoNor {
             // 再度、BIDタグの子(HASHKEYDATA)をループ回して削除する。
             foreach (XmlNode childNode in childNodeList.Cast<XmlNode>().ToList()) {
                 if (childNode.Name == "HASHKEYDATA") {
-                    newBidDocument.RemoveChild(childNode);
+                    bidNode.RemoveChild(childNode);
                 }
             }
 
             // HashKeyをbase64エンコードして
             // BIDタグに埋める。
-            var newBidbase64 = xmlDocument.CreateElement("HASHKEYDATA");
+            var hashKeyDataElement = xmlDocument.CreateElement("HASHKEYDATA");
             // The hash key is embedded in the document so the receiver can recompute the HMAC over
             // the same origin data.
-            newBidbase64.InnerText = Convert.ToBase64String(hmpSource);
-            newBidDocument.AppendChild(newBidbase64);
+            hashKeyDataElement.InnerText = Convert.ToBase64String(hashKey);
+            bidNode.AppendChild(hashKeyDataElement);
         } // SetBid() end
 
     }   // class BidSignAndEncrypt()

@@ -210,8 +210,7 @@ namespace QuavoNor
                     // EOCDのCDFH位置を更新する
                     int eocdPos = eocdIndex;
                     int cdfhPos = cdfhIndex[0] + 16 * lfhCount;
-                    byte[] cdfhPosByte = new byte[4];
-                    cdfhPosByte = BitConverter.GetBytes(cdfhPos);
+                    byte[] cdfhPosByte = BitConverter.GetBytes(cdfhPos);
                     zipImage[eocdPos + 16] = cdfhPosByte[0x00];
                     zipImage[eocdPos + 17] = cdfhPosByte[0x01];
                     zipImage[eocdPos + 18] = cdfhPosByte[0x02];
@@ -259,18 +258,18 @@ namespace QuavoNor
                 
                 // XMLドキュメント全体を署名対象とする。
                 SignedXml signedXml = new SignedXml(xmlDocument);
-                Reference refTest = new Reference();
-                refTest.Type = "http://www.w3.org/2000/09/xmldsig#Object";
-                refTest.Uri = "";
-                refTest.DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha512";
-                signedXml.AddReference(refTest);
+                Reference reference = new Reference();
+                reference.Type = "http://www.w3.org/2000/09/xmldsig#Object";
+                reference.Uri = "";
+                reference.DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha512";
+                signedXml.AddReference(reference);
 
                 // 保持している鍵で署名オブジェクトの初期化
                 string strPrivateKey = clientData.certificate.PrivateKey.ToXmlString(true);
-                RSACryptoServiceProvider rsaP = new RSACryptoServiceProvider(clientData.certificate.PrivateKey.KeySize, new CspParameters(24));
-                rsaP.PersistKeyInCsp = false;
-                rsaP.FromXmlString(strPrivateKey);
-                signedXml.SigningKey = rsaP;
+                RSACryptoServiceProvider rsaPrivate = new RSACryptoServiceProvider(clientData.certificate.PrivateKey.KeySize, new CspParameters(24));
+                rsaPrivate.PersistKeyInCsp = false;
+                rsaPrivate.FromXmlString(strPrivateKey);
+                signedXml.SigningKey = rsaPrivate;
 
                 // RSA鍵長が1024bit以上は、SHA-512を使用
                 if (clientData.certificate.PrivateKey.KeySize >= 1024)
@@ -298,12 +297,12 @@ namespace QuavoNor
                 emptySignedData.DocumentElement.AppendChild(emptySignedData.ImportNode(xmlDigitalSignature, true));
 
                 // 署名ハッシュに対して署名を再度生成し、再度署名値を生成する
-                XmlElement xmlDigitalSignatureValue = (XmlElement)emptySignedData.GetElementsByTagName("Reference").Item(0);
+                XmlElement referenceElement = (XmlElement)emptySignedData.GetElementsByTagName("Reference").Item(0);
 
                 // 署名文書を判別するため、Id,URIを書き換える
-                xmlDigitalSignatureValue.RemoveAllAttributes();
-                xmlDigitalSignatureValue.SetAttribute("Type", "http://www.w3.org/2000/09/xmldsig#Object");
-                xmlDigitalSignatureValue.SetAttribute("URI", "#xpointer(id('Res0'))");
+                referenceElement.RemoveAllAttributes();
+                referenceElement.SetAttribute("Type", "http://www.w3.org/2000/09/xmldsig#Object");
+                referenceElement.SetAttribute("URI", "#xpointer(id('Res0'))");
 
                 // 業務アプリ側でDataElement相当を追加する
                 // 一度SignedInfoを取得し、再度XMLドキュメントに登録する。
@@ -316,9 +315,9 @@ namespace QuavoNor
                 ((XmlElement)emptySignedData.GetElementsByTagName("SignatureValue").Item(0)).InnerText = reText;
 
                 // 署名対象データを署名文書0に当て込み、XMLドキュメント化する
-                XmlNode node0 = emptySignedData.SelectSingleNode("/SignedDocument/Object");
+                XmlNode objectNode = emptySignedData.SelectSingleNode("/SignedDocument/Object");
                 XmlNode contentNode = xmlDocument.DocumentElement;
-                node0.AppendChild(emptySignedData.ImportNode(contentNode, true));
+                objectNode.AppendChild(emptySignedData.ImportNode(contentNode, true));
 
                 // Xmlデクラレーション部
                 XmlDeclaration xmldecl = emptySignedData.CreateXmlDeclaration("1.0", "UTF-8", null);
@@ -382,66 +381,66 @@ namespace QuavoNor
                 AppServer.DebugLog("[XML文書正規化後]" + strTmp);
 
                 // XMLドキュメントのHash化処理(SHA-512)
-                string debDigestValue = string.Empty;
+                string documentDigestValue = string.Empty;
                 using (var sha512 = new SHA512Managed())
                 {
-                    debDigestValue = Convert.ToBase64String(sha512.ComputeHash(Encoding.UTF8.GetBytes(strTmp)));
+                    documentDigestValue = Convert.ToBase64String(sha512.ComputeHash(Encoding.UTF8.GetBytes(strTmp)));
                 }
 
                 // 初回生成用SignedInfo部作成
-                StringBuilder debSignedInfoBuilder = new StringBuilder();
-                debSignedInfoBuilder.Append("<SignedInfo xmlns=\"");
-                debSignedInfoBuilder.Append("http://www.w3.org/2000/09/xmldsig#");
-                debSignedInfoBuilder.Append("\">");
+                StringBuilder signedInfoBuilder = new StringBuilder();
+                signedInfoBuilder.Append("<SignedInfo xmlns=\"");
+                signedInfoBuilder.Append("http://www.w3.org/2000/09/xmldsig#");
+                signedInfoBuilder.Append("\">");
 
                 // CanonicalizationMethod設定
-                debSignedInfoBuilder.Append("<CanonicalizationMethod Algorithm=\"");
-                debSignedInfoBuilder.Append("http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
-                debSignedInfoBuilder.Append("\">");
-                debSignedInfoBuilder.Append("</CanonicalizationMethod>");
+                signedInfoBuilder.Append("<CanonicalizationMethod Algorithm=\"");
+                signedInfoBuilder.Append("http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
+                signedInfoBuilder.Append("\">");
+                signedInfoBuilder.Append("</CanonicalizationMethod>");
 
                 // SignatrueMethod設定
-                debSignedInfoBuilder.Append("<SignatureMethod Algorithm=\"");
+                signedInfoBuilder.Append("<SignatureMethod Algorithm=\"");
                 if (clientData.certificate.PublicKey.Key.KeySize >= 1024)
                 {
-                    debSignedInfoBuilder.Append("http://www.w3.org/2001/04/xmldsig-more#rsa-sha512");
+                    signedInfoBuilder.Append("http://www.w3.org/2001/04/xmldsig-more#rsa-sha512");
                 }
                 else
                 {
-                    debSignedInfoBuilder.Append("http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
+                    signedInfoBuilder.Append("http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
                 }
-                debSignedInfoBuilder.Append("\">");
-                debSignedInfoBuilder.Append("</SignatureMethod>");
+                signedInfoBuilder.Append("\">");
+                signedInfoBuilder.Append("</SignatureMethod>");
 
                 // XMLドキュメント全体に対して指定したアルゴリズムを通した時のハッシュ値を
                 // 文書0に含めるにあたっての文書情報
-                debSignedInfoBuilder.Append("<Reference Type=\"");
-                debSignedInfoBuilder.Append("http://www.w3.org/2000/09/xmldsig#Object"); //オプション
-                debSignedInfoBuilder.Append("\" ");
-                debSignedInfoBuilder.Append("URI=\"#xpointer(id('Res0'))\">");
+                signedInfoBuilder.Append("<Reference Type=\"");
+                signedInfoBuilder.Append("http://www.w3.org/2000/09/xmldsig#Object"); //オプション
+                signedInfoBuilder.Append("\" ");
+                signedInfoBuilder.Append("URI=\"#xpointer(id('Res0'))\">");
 
                 // アルゴリズム指定
-                debSignedInfoBuilder.Append("<DigestMethod Algorithm=\"");
-                debSignedInfoBuilder.Append("http://www.w3.org/2001/04/xmlenc#sha512");
-                debSignedInfoBuilder.Append("\">");
-                debSignedInfoBuilder.Append("</DigestMethod>");
-                debSignedInfoBuilder.Append("<DigestValue>");
-                debSignedInfoBuilder.Append(debDigestValue);
-                debSignedInfoBuilder.Append("</DigestValue>");
-                debSignedInfoBuilder.Append("</Reference>");
-                debSignedInfoBuilder.Append("</SignedInfo>");
+                signedInfoBuilder.Append("<DigestMethod Algorithm=\"");
+                signedInfoBuilder.Append("http://www.w3.org/2001/04/xmlenc#sha512");
+                signedInfoBuilder.Append("\">");
+                signedInfoBuilder.Append("</DigestMethod>");
+                signedInfoBuilder.Append("<DigestValue>");
+                signedInfoBuilder.Append(documentDigestValue);
+                signedInfoBuilder.Append("</DigestValue>");
+                signedInfoBuilder.Append("</Reference>");
+                signedInfoBuilder.Append("</SignedInfo>");
 
-                XmlDocument debtmp = new XmlDocument();
-                debtmp.LoadXml(debSignedInfoBuilder.ToString());
+                XmlDocument signedInfoDoc = new XmlDocument();
+                signedInfoDoc.LoadXml(signedInfoBuilder.ToString());
 
                 // 作成した「署名対象情報」部分を正規化する
-                XmlDsigC14NTransform canonMethodTransform2 = new XmlDsigC14NTransform(true);
-                canonMethodTransform2.Algorithm = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
-                canonMethodTransform2.LoadInput(debtmp);
+                XmlDsigC14NTransform signedInfoTransform = new XmlDsigC14NTransform(true);
+                signedInfoTransform.Algorithm = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
+                signedInfoTransform.LoadInput(signedInfoDoc);
 
                 // 初回署名用ドキュメントを正規化する
                 strTmp = string.Empty;
-                using (MemoryStream msTmp = (MemoryStream)canonMethodTransform2.GetOutput(typeof(System.IO.Stream)))
+                using (MemoryStream msTmp = (MemoryStream)signedInfoTransform.GetOutput(typeof(System.IO.Stream)))
                 {
                     using (StreamReader sr = new StreamReader(msTmp))
                     {
@@ -484,51 +483,51 @@ namespace QuavoNor
 
                 // 業務アプリ側でDataElement相当を追加する
                 // 署名対象テキスト
-                XmlDocument doc0 = new XmlDocument();
-                XmlNode signedInfo = doc0.CreateElement("Signature");
-                ((XmlElement)signedInfo).SetAttribute("xmlns", "http://www.w3.org/2000/09/xmldsig#");
-                doc0.AppendChild(signedInfo);
+                XmlDocument signatureDoc = new XmlDocument();
+                XmlElement signature = signatureDoc.CreateElement("Signature");
+                signature.SetAttribute("xmlns", "http://www.w3.org/2000/09/xmldsig#");
+                signatureDoc.AppendChild(signature);
                 {
-                    XmlNode contentNode = debtmp.DocumentElement;
+                    XmlNode contentNode = signedInfoDoc.DocumentElement;
                     // Signatureの要素として署名済みのContentNodeを追加する
-                    signedInfo.AppendChild(doc0.ImportNode(contentNode, true));
+                    signature.AppendChild(signatureDoc.ImportNode(contentNode, true));
                     {
                         // 正規化後に行った署名を書き込む
-                        XmlElement eleSigValue = doc0.CreateElement("SignatureValue");
+                        XmlElement eleSigValue = signatureDoc.CreateElement("SignatureValue");
                         eleSigValue.InnerText = signatureValue;
-                        signedInfo.AppendChild(eleSigValue);
+                        signature.AppendChild(eleSigValue);
                         {
                             // 証明書情報等を書き込む
-                            XmlElement eleKeyInfo = doc0.CreateElement("KeyInfo");
-                            signedInfo.AppendChild(eleKeyInfo);
+                            XmlElement eleKeyInfo = signatureDoc.CreateElement("KeyInfo");
+                            signature.AppendChild(eleKeyInfo);
                             {
-                                XmlElement eleX509Data = doc0.CreateElement("X509Data");
+                                XmlElement eleX509Data = signatureDoc.CreateElement("X509Data");
                                 eleKeyInfo.AppendChild(eleX509Data);
                                 {
-                                    XmlElement eleX509SubjectName = doc0.CreateElement("X509SubjectName");
+                                    XmlElement eleX509SubjectName = signatureDoc.CreateElement("X509SubjectName");
                                     eleX509SubjectName.InnerText = clientData.certificate.Subject;
                                     eleX509Data.AppendChild(eleX509SubjectName);
                                     {
-                                        XmlElement eleIssuerSerial = doc0.CreateElement("X509IssuerSerial");
+                                        XmlElement eleIssuerSerial = signatureDoc.CreateElement("X509IssuerSerial");
                                         eleX509Data.AppendChild(eleIssuerSerial);
                                         {
-                                            XmlElement eleX509IssuerName = doc0.CreateElement("X509IssuerName");
+                                            XmlElement eleX509IssuerName = signatureDoc.CreateElement("X509IssuerName");
                                             eleX509IssuerName.InnerText = clientData.certificate.Issuer;
                                             eleIssuerSerial.AppendChild(eleX509IssuerName);
                                             {
-                                                XmlElement eleX509SerialNumber = doc0.CreateElement("X509SerialNumber");
+                                                XmlElement eleX509SerialNumber = signatureDoc.CreateElement("X509SerialNumber");
                                                 eleX509SerialNumber.InnerText = clientData.certificate.SerialNumber;
                                                 eleIssuerSerial.AppendChild(eleX509SerialNumber);
 
-                                                XmlElement eleX509Certificate = doc0.CreateElement("X509Certificate");
+                                                XmlElement eleX509Certificate = signatureDoc.CreateElement("X509Certificate");
                                                 eleX509Certificate.InnerText = Convert.ToBase64String(clientData.certificate.RawData);
                                                 eleX509Data.AppendChild(eleX509Certificate);
-                                                AppServer.DebugLog("[署名要素<Signature>]" + doc0.OuterXml);
+                                                AppServer.DebugLog("[署名要素<Signature>]" + signatureDoc.OuterXml);
 
                                                 // 署名要素を署名文書に追加し、XMLドキュメント化する
-                                                XmlNode node0 = emptySignedData.SelectSingleNode("/SignedDocument");
-                                                XmlNode contentNode1 = doc0.DocumentElement;
-                                                node0.AppendChild(emptySignedData.ImportNode(contentNode1, true));
+                                                XmlNode signedDocumentNode = emptySignedData.SelectSingleNode("/SignedDocument");
+                                                XmlNode signatureNode = signatureDoc.DocumentElement;
+                                                signedDocumentNode.AppendChild(emptySignedData.ImportNode(signatureNode, true));
 
                                                 // Xmlデクラレーション部
                                                 XmlDeclaration xmldecl = emptySignedData.CreateXmlDeclaration("1.0", "UTF-8", null);
@@ -716,9 +715,9 @@ namespace QuavoNor
 
             // 上記までのEMの確認
             string strEmHex = string.Empty;
-            foreach (var idx in EM)
+            foreach (var octet in EM)
             {
-                string chr = Convert.ToString(idx, 16).PadLeft(2, '0');
+                string chr = Convert.ToString(octet, 16).PadLeft(2, '0');
                 strEmHex = strEmHex + " " + chr;
             }
             AppServer.DebugLog("[EM(16進)]" + strEmHex);
