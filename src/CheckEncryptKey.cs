@@ -49,21 +49,21 @@ namespace QuavoNor
 				}
 			}
 			//データチェック
-			string com = string.Empty;
-			string key = string.Empty;
+			string pem = string.Empty;
+			string comKey = string.Empty;
 			if(args.list.Length >= 1){
 				for (int index = 0; index < args.list.Length; index++) {
 					var arg = args.list.ElementAt(index);
 					if(arg.key == "pub"){
-						com = arg.val;
+						pem = arg.val;
 					}
 					if(arg.key == "comkey"){
-						key = arg.val;
+						comKey = arg.val;
 					}
 
 				}
 			}
-			if (com == string.Empty || key == string.Empty) {
+			if (pem == string.Empty || comKey == string.Empty) {
 				string code_tail = "002";
 				string strMsg = "PEMが設定されていません。";
 				string code = code_Head + code_tail;
@@ -73,8 +73,8 @@ namespace QuavoNor
 				return returnResult;
 			}
 			try {
-				byte[] decPemByte = Convert.FromBase64String(com);
-				byte[] decKeyByte = Convert.FromBase64String(key);
+				byte[] decPemByte = Convert.FromBase64String(pem);
+				byte[] decKeyByte = Convert.FromBase64String(comKey);
 				RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
 				AsnUtil asn = new AsnUtil();
 				bool result = asn.LoadPublicKey(decPemByte);
@@ -99,7 +99,6 @@ namespace QuavoNor
 					AppServer.DebugLog("---Comkey:[" + commonKey + "]");
 					compResult = AsnUtil.CompBytes(compdata, commonKey);
 					AppServer.DebugLog("CompBytes:::[" + compResult.ToString() + "]");
-					string b64 = Convert.ToBase64String(compdata);
 				}catch(Exception e){
 					AppServer.ErrorLog(e.Message, e.StackTrace);
 					compResult = false;

@@ -24,7 +24,7 @@ namespace QuavoNor {
             var ret = new List<CallData>();
             ret.Add(args);
 
-            int status = 0;
+            int failureCount = 0;
             var callDNameLists = new List<CallDataList>();
             foreach (var item in args.list) {
                 var callDName = new CallDataList();
@@ -37,14 +37,13 @@ namespace QuavoNor {
                         callDName.val = "true";
                     } else {
                         callDName.val = "false";
-                        // status counts failures; any single failure makes the whole response
-                        // "false".
-                        status += 1;
+                        // Any single failure makes the whole response "false".
+                        failureCount += 1;
                     }
                 } catch (Exception ex) {
                     AppServer.ErrorLog(ex.Message, ex.StackTrace);
                     callDName.val = "false";
-                    status += 1;
+                    failureCount += 1;
                 }
 
                 callDNameLists.Add(callDName);
@@ -53,7 +52,7 @@ namespace QuavoNor {
             // The input list is replaced by one holding only each key and its true/false result.
             ret[0].list = callDNameLists.ToArray();
 
-            if (status == 0) {
+            if (failureCount == 0) {
                 ret[0].status = "true";
             } else {
                 ret[0].status = "false";

@@ -57,8 +57,7 @@ namespace QuavoNor {
                 // A malformed pattern throws ArgumentException from Format; it is caught here and
                 // that item's val becomes empty.
                 try {
-                    string format = FormatNumber.Format(item.exp, value);
-                    item.val = format;
+                    item.val = FormatNumber.Format(item.exp, value);
                 }
                 catch (Exception) {
                     // 何かエラーがあれば空に設定
@@ -298,7 +297,7 @@ namespace QuavoNor {
             var fmtDecPart = posDot >= 0 ? fmt.Substring(posDot + 1) : "";
 
             // 値が0のとき整数部の出力を省略するかどうか
-            bool isSuppreeESc = false;
+            bool isSuppress = false;
 
             // フォーマットに含まれる連続する0の個数
             int numberOfZero = 0;
@@ -312,7 +311,7 @@ namespace QuavoNor {
                         if (numberOfZero > 0) {
                             throw new ArgumentException("'#' after '0' found.");
                         }
-                        isSuppreeESc = true;
+                        isSuppress = true;
                         break;
                     case ',' :
                         // Group width is the number of format characters after the last ',';
@@ -321,7 +320,7 @@ namespace QuavoNor {
                         break;
                     case '0' :
                         numberOfZero++;
-                        isSuppreeESc = false;
+                        isSuppress = false;
                         break;
                     default :
                         throw new ArgumentException("invalid character found.");
@@ -344,7 +343,7 @@ namespace QuavoNor {
             }
 
             // フォーマットに"#"が含まれているなどにより0を出力しない場合は省略できる。それ以外は値を出力
-            if (!isSuppreeESc || valIntPart.Length != 1 || valIntPart[0] != '0') {
+            if (!isSuppress || valIntPart.Length != 1 || valIntPart[0] != '0') {
                 // div starts at length modulo group width so commas fall every group width from
                 // the right: 1234567 with width 3 gives 1,234,567.
                 for (int i = 0, loop = valIntPart.Length, div = posSeparate > 0 ? valIntPart.Length % posSeparate : valIntPart.Length; i < loop; i++, div--) {
@@ -377,7 +376,7 @@ namespace QuavoNor {
                 return;
             }
 
-            bool isSuppreeESc = false;
+            bool isSuppress = false;
             int min = 0;
             int max = 0;
             for (int i = 0, n = decPartFmt.Length; i < n; i++) {
@@ -386,14 +385,14 @@ namespace QuavoNor {
                     case '#' :
                         max++;
                         // Suppression applies only when every decimal place is '#'.
-                        isSuppreeESc = min == 0;
+                        isSuppress = min == 0;
                         break;
                     case '0' :
                         // '0' decimal places must all come before '#' places.
                         if (min != max) {
                             throw new ArgumentException("'0' found after '#'.");
                         }
-                        isSuppreeESc = false;
+                        isSuppress = false;
                         min++;
                         max++;
                         break;
@@ -418,7 +417,7 @@ namespace QuavoNor {
             }
 
             // An all-'#' decimal format with no significant digits omits the point as well.
-            if (isSuppreeESc && length == 0) {
+            if (isSuppress && length == 0) {
                 return;
             }
 

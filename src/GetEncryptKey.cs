@@ -157,12 +157,12 @@ namespace QuavoNor
 		}
 
 		private void dummyCertLoad(){
-			string strp12pem = "MIIC7TCCAdWgAwIBAgIBBDANBgkqhkiG9w0BAQ0FADAhMQswCQYDVQQGEwJKUDESMBAGA1UEAwwJR2VuZXJhbENBMCAXDTE3MTIyMTA2MDQwMFoYDzIwNjcxMjIxMDYwNDAwWjAgMQswCQYDVQQGEwJKUDERMA8GA1UEAwwIQ29tcGFueUIwggEiMA0GCSqGSIb3DQEBAQUAA4IBDwAwggEKAoIBAQCnBlhAGjtax5NuJjhJ51vpapNQRAs+l3OIkd+PMDNT+4yYloNijlyM3IfcsRVjuRGIefheSopl8NS28nBKf7tIUCAdXcukcJdFxmzk3vQkmlyNoTCwcNG2HyOKGOSTpwEwwjTnaCcRaC7QZzQ2592fUTjJuMzIJX0tJX2tSveao4GHewVwWuRYnkzV25Zqc8p/oiZxtTdrhsSIj/f430ndGthSxN9/MBtPTuyLIYd5A6zAzZwMrZg/jJX9oibwhwUf0oykmwX8BfmnYkZ7Ceort+qPYGXwKQfZvmJE5zV5j8n2qE811VONYaTDERyfxxY/ifOUNgyfFwnWc1732NyVAgMBAAGjLzAtMB0GA1UdDgQWBBQsto5wU0KCkDBBMfLWwpoQvn31qzAMBgNVHRMBAf8EAjAAMA0GCSqGSIb3DQEBDQUAA4IBAQAGLz6Zve6tovhSlV0at3B39QVnOizlVMFhevXIA4kb/LyBoCSzDekPfBo1sFv3JpIrsbltZsmIpZmVO/AeRf+2+8+8dXsr0oe7pRFey3tqp4V+3VKfWc1qiLWbJ6ZUegLNlbVtKiXQsay8OmAB7Xd8/3E0sl4rDzxhSIdv6473t7J2s3V7+Wt5kyEWfK2Oa/ilU2VhEX1SmHBjTx2OifG/vn9NSwrVIx4KYdprL20Tp33gyEb9nqn74lN0a8e9MoE3bTe4L7Bf1Z1xmmDHcr2Pbapkp7TbuzpUegfeuOUtpkGXHu6xVf4j4qabzKKp9DH/HvQul2/Zs+ISRrco7OeP";
+			string strCertPem = "MIIC7TCCAdWgAwIBAgIBBDANBgkqhkiG9w0BAQ0FADAhMQswCQYDVQQGEwJKUDESMBAGA1UEAwwJR2VuZXJhbENBMCAXDTE3MTIyMTA2MDQwMFoYDzIwNjcxMjIxMDYwNDAwWjAgMQswCQYDVQQGEwJKUDERMA8GA1UEAwwIQ29tcGFueUIwggEiMA0GCSqGSIb3DQEBAQUAA4IBDwAwggEKAoIBAQCnBlhAGjtax5NuJjhJ51vpapNQRAs+l3OIkd+PMDNT+4yYloNijlyM3IfcsRVjuRGIefheSopl8NS28nBKf7tIUCAdXcukcJdFxmzk3vQkmlyNoTCwcNG2HyOKGOSTpwEwwjTnaCcRaC7QZzQ2592fUTjJuMzIJX0tJX2tSveao4GHewVwWuRYnkzV25Zqc8p/oiZxtTdrhsSIj/f430ndGthSxN9/MBtPTuyLIYd5A6zAzZwMrZg/jJX9oibwhwUf0oykmwX8BfmnYkZ7Ceort+qPYGXwKQfZvmJE5zV5j8n2qE811VONYaTDERyfxxY/ifOUNgyfFwnWc1732NyVAgMBAAGjLzAtMB0GA1UdDgQWBBQsto5wU0KCkDBBMfLWwpoQvn31qzAMBgNVHRMBAf8EAjAAMA0GCSqGSIb3DQEBDQUAA4IBAQAGLz6Zve6tovhSlV0at3B39QVnOizlVMFhevXIA4kb/LyBoCSzDekPfBo1sFv3JpIrsbltZsmIpZmVO/AeRf+2+8+8dXsr0oe7pRFey3tqp4V+3VKfWc1qiLWbJ6ZUegLNlbVtKiXQsay8OmAB7Xd8/3E0sl4rDzxhSIdv6473t7J2s3V7+Wt5kyEWfK2Oa/ilU2VhEX1SmHBjTx2OifG/vn9NSwrVIx4KYdprL20Tp33gyEb9nqn74lN0a8e9MoE3bTe4L7Bf1Z1xmmDHcr2Pbapkp7TbuzpUegfeuOUtpkGXHu6xVf4j4qabzKKp9DH/HvQul2/Zs+ISRrco7OeP";
 			try{
-				X509Certificate2 dum = new X509Certificate2(Convert.FromBase64String(strp12pem));
-				DebugX509CertInfo(dum);
-				dummyCert = dum;
-				RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)dum.PublicKey.Key;
+				X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(strCertPem));
+				DebugX509CertInfo(cert);
+				dummyCert = cert;
+				RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)cert.PublicKey.Key;
 				Console.WriteLine("xml-string:[" + rsa.ToXmlString(false) + "]");
 			}catch(FormatException e){
 				AppServer.DebugLog("証明書のデコード処理に失敗しました。有効なPEMの形式ではありません。");
@@ -176,28 +176,28 @@ namespace QuavoNor
 			}
 		}
 
-		private void DebugX509CertInfo( X509Certificate2 der ){
-			AppServer.DebugLog("x509v3証明書の発行先プリンシパル名（旧形式）:[" + der.GetName() + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書を発行した証明機関名:[" + der.Issuer + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書のサブジェクト識別名:[" + der.Subject + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書のハッシュ値(hex):[" + der.GetCertHashString() + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書の発行日:[" + der.GetEffectiveDateString() + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書の失効日:[" + der.GetExpirationDateString() + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書を発行した証明機関名（旧形式）:[" + der.GetIssuerName() + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書のキーアルゴリズム情報:[" + der.GetKeyAlgorithm() + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書のキーアルゴリズムパラメータ:[" + der.GetKeyAlgorithmParametersString() + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書の公開鍵:[" + der.GetPublicKeyString() + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書のシリアル番号:[" + der.GetSerialNumberString() + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書の形式名称:[" + der.GetFormat() + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書全体の生データ:[" + der.GetRawCertDataString() + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書の公開鍵(PEM形式:Privacy Enhanced Mail):[" + System.Convert.ToBase64String( der.GetPublicKey() ) + "]" + Environment.NewLine );
-			RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)der.PublicKey.Key;
+		private void DebugX509CertInfo( X509Certificate2 cert ){
+			AppServer.DebugLog("x509v3証明書の発行先プリンシパル名（旧形式）:[" + cert.GetName() + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書を発行した証明機関名:[" + cert.Issuer + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書のサブジェクト識別名:[" + cert.Subject + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書のハッシュ値(hex):[" + cert.GetCertHashString() + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書の発行日:[" + cert.GetEffectiveDateString() + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書の失効日:[" + cert.GetExpirationDateString() + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書を発行した証明機関名（旧形式）:[" + cert.GetIssuerName() + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書のキーアルゴリズム情報:[" + cert.GetKeyAlgorithm() + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書のキーアルゴリズムパラメータ:[" + cert.GetKeyAlgorithmParametersString() + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書の公開鍵:[" + cert.GetPublicKeyString() + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書のシリアル番号:[" + cert.GetSerialNumberString() + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書の形式名称:[" + cert.GetFormat() + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書全体の生データ:[" + cert.GetRawCertDataString() + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書の公開鍵(PEM形式:Privacy Enhanced Mail):[" + System.Convert.ToBase64String( cert.GetPublicKey() ) + "]" + Environment.NewLine );
+			RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)cert.PublicKey.Key;
 			AppServer.DebugLog("x509v3証明書のRSA公開鍵(PEM形式:Privacy Enhanced Mail):[" + rsa.ToXmlString(false) + "]" + Environment.NewLine );
-			AsnUtil ff = new AsnUtil();
-			byte[] asnRsa = ff.CreateASN1PublicKeyInfo( der.PublicKey );
+			AsnUtil asn = new AsnUtil();
+			byte[] asnRsa = asn.CreateASN1PublicKeyInfo( cert.PublicKey );
 			AppServer.DebugLog("x509v3証明書のRSAPublicKeyInfo(DER):[" + bytesToString(asnRsa) + "]" + Environment.NewLine );
 			AppServer.DebugLog("x509v3証明書のRSAPublicKeyInfo(PEM):[" + System.Convert.ToBase64String( asnRsa ) + "]" + Environment.NewLine );
-			AppServer.DebugLog("x509v3証明書全体(PEM形式:Privacy Enhanced Mail):[" + System.Convert.ToBase64String(der.GetRawCertData()) + "]" + Environment.NewLine );
+			AppServer.DebugLog("x509v3証明書全体(PEM形式:Privacy Enhanced Mail):[" + System.Convert.ToBase64String(cert.GetRawCertData()) + "]" + Environment.NewLine );
 		}
 
 		private void dump(byte[] byteArr) {

@@ -29,11 +29,11 @@ namespace QuavoNor
 
 			StringBuilder urlParam = new StringBuilder();
 			{
-				string guide;
+				string requestID;
 
-				bool flag = clientData.requestParameter.TryGetValue("RequestID", out guide);
+				bool hasRequestID = clientData.requestParameter.TryGetValue("RequestID", out requestID);
 				//ポータル認証の場合"mtea:eslogin"を必ず付与する
-				if( !flag ){
+				if( !hasRequestID ){
 					urlParam.Append("mtea:eslogin&");
 				}
 

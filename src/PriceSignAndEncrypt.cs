@@ -35,11 +35,11 @@ namespace QuavoNor {
                 ClientData clientData = AppServer.clientData;
 
                 // XML宣言のを挿入。
-                XmlDeclaration declearation = priceDocument.CreateXmlDeclaration("1.0", "UTF-8", null);
+                XmlDeclaration declaration = priceDocument.CreateXmlDeclaration("1.0", "UTF-8", null);
                 XmlElement root = priceDocument.DocumentElement;
                 // DocumentElement is still null here, so InsertBefore puts the declaration at the
                 // end of an empty document, ahead of PRICE.
-                priceDocument.InsertBefore(declearation, root);
+                priceDocument.InsertBefore(declaration, root);
 
                 // ここから内容の記載。
                 XmlElement priceRoot = priceDocument.CreateElement("PRICE");
