@@ -170,19 +170,19 @@ namespace QuavoNor {
                 // when verification fails.
                 clientData.certificateSubjectDN = certificate.Subject;
 
-                ACertVerification bVerificatoin = PKICertificateVerification.getVerifyInstance();
+                ACertVerification verification = PKICertificateVerification.getVerifyInstance();
 
                 // 4)8.3.16.2.3 検証対象証明書生成処理 1.4
                 //  １）他 PKI-CDSから最新のルート証明書、GPKIパブリック証明書をダウンロードする。
                 //　　　 GPKIクライアント証明書パスワードはPKI-CDSに問い合わせし，存在しないの場合、ハードコーディングから取得する。
-                retval = bVerificatoin.verify(certificate);
+                retval = verification.verify(certificate);
                 //  ２）[発行局名称要素]、[シリアルナンバー要素]、公開鍵要素]、[主体者識別名]を利用して、
                 //      ダウンロードした証明書をパブリック証明書から検索し、取得した公開鍵を用いて署名検証を行う。
 
                 // ４０）認証局発行者名取得
-                clientData.cACertificateIssuerDN = bVerificatoin.getGCaCertIssuerDN();
+                clientData.cACertificateIssuerDN = verification.getGCaCertIssuerDN();
                 // ４０）認証局主体者名取得
-                clientData.cACertificateSubjectDN = bVerificatoin.getGCaCertSubjectDN();
+                clientData.cACertificateSubjectDN = verification.getGCaCertSubjectDN();
             } catch (CryptographicException ex) {
                 string Code = "CertificateDecodeException";
                 string Message = "電子証明書のデコードに失敗しました。";
@@ -342,13 +342,13 @@ namespace QuavoNor {
             // Recomputes the digest of the first child of the only element with Id='Res0' anywhere
             // in the document and compares it with DigestValue.
             try {
-                XmlNodeList dormattingMethodNodes = referenceNode.SelectNodes("xmlnsDsig:DigestMethod", xmlNamespace);
-                if (dormattingMethodNodes.Count != 1) {
+                XmlNodeList digestMethodNodes = referenceNode.SelectNodes("xmlnsDsig:DigestMethod", xmlNamespace);
+                if (digestMethodNodes.Count != 1) {
                     return false;
                 }
-                XmlElement dormattingMethodNode = (XmlElement)dormattingMethodNodes.Item(0);
+                XmlElement digestMethodNode = (XmlElement)digestMethodNodes.Item(0);
                 // The DigestMethod algorithm is read but not used; SHA512 is always used below.
-                string Digest_Method = dormattingMethodNode.GetAttribute("Algorithm");
+                string Digest_Method = digestMethodNode.GetAttribute("Algorithm");
 
                 XmlNodeList digestValueNodes = referenceNode.SelectNodes("xmlnsDsig:DigestValue", xmlNamespace);
                 if (digestValueNodes.Count != 1) {
@@ -363,22 +363,22 @@ namespace QuavoNor {
                 }
                 // 受信したXML文書のメモリー空間とcreateSignatureで行われていた処理の違いによって、改行コードが異なることがある
                 // その回避策として、\r\n→\nをReplaceで実施
-                XmlDocument RefferenceNodeDoc = new XmlDocument();
+                XmlDocument referenceNodeDoc = new XmlDocument();
                 // If FirstChild is null, this throws NullReferenceException, which propagates to
                 // the caller.
-                RefferenceNodeDoc.LoadXml(referenceNodes.Item(0).FirstChild.OuterXml.Replace("\r\n", "\n"));
+                referenceNodeDoc.LoadXml(referenceNodes.Item(0).FirstChild.OuterXml.Replace("\r\n", "\n"));
                 XmlDsigC14NTransform t = new XmlDsigC14NTransform(true) {
                     Algorithm = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315"
                 };
-                t.LoadInput(RefferenceNodeDoc);
-                string refferenceNode_c14n = string.Empty;
+                t.LoadInput(referenceNodeDoc);
+                string referenceNode_c14n = string.Empty;
                 using (MemoryStream m_stream = (MemoryStream)t.GetOutput(typeof(Stream))) {
                     using (StreamReader s_stream = new StreamReader(m_stream)) {
-                        refferenceNode_c14n = s_stream.ReadToEnd();
+                        referenceNode_c14n = s_stream.ReadToEnd();
                     }
                 }
                 SHA512Managed hashAlgorithm = new SHA512Managed();
-                digestValue = hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(refferenceNode_c14n));
+                digestValue = hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(referenceNode_c14n));
                 AppServer.DebugLog("[xmlのダイジェスト値   ]" + System.Convert.ToBase64String(receiveDigest));
                 AppServer.DebugLog("[計算したダイジェスト値]" + System.Convert.ToBase64String(digestValue));
 
