@@ -472,9 +472,9 @@ namespace QuavoNor
             // アイコンのセット
             try
             {
-                var iconpath = new System.Drawing.Icon(Properties.Settings.Default.icon);
-                trayIcon.Icon = iconpath;
-                mIcon = iconpath;
+                var icon = new System.Drawing.Icon(Properties.Settings.Default.icon);
+                trayIcon.Icon = icon;
+                mIcon = icon;
             }
             catch (Exception e)
             {

@@ -372,9 +372,9 @@ namespace QuavoNor
 
                 // ICカードにログイン
                 byte[] objPin = Encoding.UTF8.GetBytes(pin);
-                // The PIN is passed as UTF-8 bytes with their byte count. User type 1 is the normal
+                // The PIN is passed as UTF-8 bytes with their byte count. CKU_USER is the normal
                 // user, matching the CKS_RO_USER_FUNCTIONS check in IsValidSession.
-                ret = this.pkcs11.C_Login(this.session.session, 1, objPin, Convert.ToUInt32(objPin.Length), this.ckFunctionList.C_Login);
+                ret = this.pkcs11.C_Login(this.session.session, (uint)CKU.CKU_USER, objPin, Convert.ToUInt32(objPin.Length), this.ckFunctionList.C_Login);
                 AppServer.InfoLog("[C_Login]" + PKCS11.ToResultString(ret));
 
                 switch (ret)

@@ -167,18 +167,18 @@ namespace QuavoNor
 
 					if (user != null)
 					{
-						XmlNode hourei = null;
+						XmlNode settings = null;
 						foreach (XmlNode xn in user.ChildNodes)
 						{
 							if (xn.Name == "QuavoNor.Properties.Settings")
 							{
-								hourei = xn;
+								settings = xn;
 							}
 						}
 
-						if (hourei != null)
+						if (settings != null)
 						{
-							foreach (XmlNode xn in hourei.ChildNodes)
+							foreach (XmlNode xn in settings.ChildNodes)
 							{
 								if (xn.Name == "setting")
 								{
@@ -223,18 +223,18 @@ namespace QuavoNor
 					}
 					if (app != null)
 					{
-						XmlNode hourei = null;
+						XmlNode settings = null;
 						foreach (XmlNode xn in app.ChildNodes)
 						{
 							if (xn.Name == "QuavoNor.Properties.Settings")
 							{
-								hourei = xn;
+								settings = xn;
 							}
 						}
 
-						if (hourei != null)
+						if (settings != null)
 						{
-							foreach (XmlNode xn in hourei.ChildNodes)
+							foreach (XmlNode xn in settings.ChildNodes)
 							{
 								if (xn.Name == "setting")
 								{

@@ -7,7 +7,7 @@ namespace QuavoNor {
         /// <summary>
         /// 初期ディレクトリ
         /// </summary>
-        private static string Lastdirectory = string.Empty;
+        private static string lastDirectory = string.Empty;
 
         /// <summary>
         /// 必須設定
@@ -71,17 +71,17 @@ namespace QuavoNor {
             using (var dlg = new OpenFileDialog()) {
                 // The last chosen folder is static, so it survives across dialog instances until
                 // the program exits.
-                if (Lastdirectory.Length == 0)
+                if (lastDirectory.Length == 0)
                     dlg.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                 else
-                    dlg.InitialDirectory = Lastdirectory;
+                    dlg.InitialDirectory = lastDirectory;
                 dlg.Filter = "p12ファイル(*.p12)|*.p12";
                 dlg.FilterIndex = 1;
                 dlg.RestoreDirectory = false;
 
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
                     FileNameTextBox.Text = dlg.FileName;
-                    Lastdirectory = System.IO.Path.GetDirectoryName(dlg.FileName);
+                    lastDirectory = System.IO.Path.GetDirectoryName(dlg.FileName);
                 }
             }
         }
@@ -294,7 +294,7 @@ namespace QuavoNor {
             var ret = new List<CallData>();
             ret.Add(args);
 
-            var pinDialogForm = AppServer.pinDialogForm as Form;
+            var pinDialogForm = AppServer.pinDialogForm;
 
             // PIN認証を行っていない場合、またはDisposeされている場合
             if( pinDialogForm == null || pinDialogForm.IsDisposed == true ) {
